@@ -201,10 +201,9 @@ namespace Talmevik.DbLogger
             {
                 SqlCommand cmd = new SqlCommand(strSQL, _sqlConn);
                 cmd.Parameters.Add("@DateFrom", System.Data.SqlDbType.DateTime).Value = dtFrom.Date;
-                // Both bounds are cut to midnight and BETWEEN is inclusive, so entries later than
-                // 00:00 on dtTo fall outside the range; passing the same day for both returns only
-                // rows stamped exactly at midnight.
-                cmd.Parameters.Add("@DateTo", System.Data.SqlDbType.DateTime).Value = dtTo.Date;
+                // BETWEEN is inclusive, so the bound is the last instant of dtTo that datetime holds
+                // (23:59:59.997): every entry of dtTo is kept, none of the day after.
+                cmd.Parameters.Add("@DateTo", System.Data.SqlDbType.DateTime).Value = dtTo.Date.AddDays(1).AddMilliseconds(-3);
                 // Used with LIKE, so the caller's value acts as a pattern and "%" or "_" in it are
                 // wildcards. A null becomes an empty string, which matches only rows whose
                 // ObjectType is empty, not rows where it is NULL.

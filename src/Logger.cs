@@ -47,7 +47,8 @@ namespace Talmevik.DbLogger
         public void WriteDBLog(string appName, string userName, DBAction action, string message, 
             string objectType = null, string objectKey = null)
         {
-            // Writes to TABAKILOG, while the reading methods below query TTalmevikLog.
+            // Writes to TABAKILOG; the reading methods below query TTalmevikLog, its view in
+            // TTalmevikLog.sql.
             string strSQL = string.Format("INSERT INTO TABAKILOG(CreatedDate, AppName, UserName, Action, Message, ObjectType, ObjectKey) VALUES(@CreatedDate, @AppName, @UserName, @Action, @Message, @ObjectType, @ObjectKey)");
 
             SqlCommand cmd = new SqlCommand(strSQL, _sqlConn);

@@ -119,10 +119,11 @@ namespace SqlServerStub
                     for (int i = 0; r.BaseStream.Position < r.BaseStream.Length; i++)
                     {
                         string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-                        r.ReadByte(); // status
+                        byte status = r.ReadByte();
                         object value = ReadValue(r);
                         if (i == 0) cmd.CommandText = (string)value;
-                        else if (i > 1) cmd.Parameters.AddWithValue(name, value);
+                        // Status bit 0x02 (default value) marks a parameter as not supplied
+                        else if (i > 1 && (status & 0x02) == 0) cmd.Parameters.AddWithValue(name, value);
                     }
                 }
                 Execute(w, cmd, type == 0x03);

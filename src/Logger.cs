@@ -70,7 +70,7 @@ namespace Talmevik.DbLogger
             sqlParam.Value = action.ToString();
             // Message
             sqlParam = cmd.Parameters.Add("@Message", System.Data.SqlDbType.VarChar);
-            sqlParam.Value = message;
+            sqlParam.Value = (object)message ?? DBNull.Value;
             // ObjectType
             sqlParam = cmd.Parameters.Add("@ObjectType", System.Data.SqlDbType.VarChar, 50);
             if (objectType != null)

@@ -51,11 +51,13 @@ namespace Talmevik.DbLogger.Tests
             DateTime before = DateTime.Now.AddSeconds(-1);
             _logger.WriteDBLog("App", "alice", DBAction.Email, "sent", "Order", "42");
             _logger.WriteDBLog("App", "bob", DBAction.Print, "printed");
+            _logger.WriteDBLog("App", "dave", DBAction.Delete, null);
 
             LogItem item = _logger.GetLog(new SearchLogCriteria { ObjectKey = "42" }).Single();
             Assert.InRange(item.Date, before, DateTime.Now.AddSeconds(1));
             Assert.Equal(("App", "alice", DBAction.Email, "sent", "Order"), (item.AppName, item.UserName, item.Action, item.Message, item.ObjectType));
             Assert.Equal("", _logger.GetLog(new SearchLogCriteria()).Single(i => i.UserName == "bob").ObjectType);
+            Assert.Equal("", _logger.GetLog(new SearchLogCriteria()).Single(i => i.UserName == "dave").Message);
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace Talmevik.DbLogger
         {
             // Writes to TABAKILOG; the reading methods below query TTalmevikLog, its view in
             // TTalmevikLog.sql.
-            string strSQL = string.Format("INSERT INTO TABAKILOG(CreatedDate, AppName, UserName, Action, Message, ObjectType, ObjectKey) VALUES(@CreatedDate, @AppName, @UserName, @Action, @Message, @ObjectType, @ObjectKey)");
+            string strSQL = "INSERT INTO TABAKILOG(CreatedDate, AppName, UserName, Action, Message, ObjectType, ObjectKey) VALUES(@CreatedDate, @AppName, @UserName, @Action, @Message, @ObjectType, @ObjectKey)";
 
             SqlCommand cmd = new SqlCommand(strSQL, _sqlConn);
 
@@ -112,7 +112,7 @@ namespace Talmevik.DbLogger
         /// </summary>
         public void WriteDBLog(LogItem item)
         {
-            string strSQL = string.Format("INSERT INTO TABAKILOG(CreatedDate, AppName, UserName, Action, Message, ObjectType, ObjectKey) VALUES(@CreatedDate, @AppName, @UserName, @Action, @Message, @ObjectType, @ObjectKey)");
+            string strSQL = "INSERT INTO TABAKILOG(CreatedDate, AppName, UserName, Action, Message, ObjectType, ObjectKey) VALUES(@CreatedDate, @AppName, @UserName, @Action, @Message, @ObjectType, @ObjectKey)";
 
             SqlCommand cmd = new SqlCommand(strSQL, _sqlConn);
 

@@ -215,9 +215,7 @@ namespace Talmevik.DbLogger
                     SqlDataReader rd = cmd.ExecuteReader();
                     while (rd.Read())
                     {
-                        LogItem item = ReaderToLogItem(rd);
-
-                        logItems.Add(item);
+                        logItems.Add(ReaderToLogItem(rd));
                     }
                 }
                 catch (Exception ex) { throw ex; }
@@ -291,9 +289,7 @@ namespace Talmevik.DbLogger
                     SqlDataReader rd = cmd.ExecuteReader();
                     while (rd.Read())
                     {
-                        LogItem item = ReaderToLogItem(rd);
-
-                        logItems.Add(item);
+                        logItems.Add(ReaderToLogItem(rd));
                     }
                 }
                 catch (Exception ex) { throw ex; }

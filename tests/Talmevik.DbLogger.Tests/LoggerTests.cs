@@ -56,8 +56,9 @@ namespace Talmevik.DbLogger.Tests
             LogItem item = _logger.GetLog(new SearchLogCriteria { ObjectKey = "42" }).Single();
             Assert.InRange(item.Date, before, DateTime.Now.AddSeconds(1));
             Assert.Equal(("App", "alice", DBAction.Email, "sent", "Order"), (item.AppName, item.UserName, item.Action, item.Message, item.ObjectType));
-            Assert.Equal("", _logger.GetLog(new SearchLogCriteria()).Single(i => i.UserName == "bob").ObjectType);
-            Assert.Equal("", _logger.GetLog(new SearchLogCriteria()).Single(i => i.UserName == "dave").Message);
+            List<LogItem> all = _logger.GetLog(new SearchLogCriteria());
+            Assert.Equal("", all.Single(i => i.UserName == "bob").ObjectType);
+            Assert.Equal("", all.Single(i => i.UserName == "dave").Message);
         }
 
         [Fact]
